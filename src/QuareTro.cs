@@ -13,6 +13,7 @@ namespace QuareTro
     [Serializable]
     public class ModConfig
     {
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> AllowedExtensions { get; set; } = new List<string> { ".mp4", ".webm", ".mov" };
         public bool LoopVideos { get; set; } = true;
         public bool RandomVideoSelection { get; set; } = true;
