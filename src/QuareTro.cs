@@ -22,12 +22,8 @@ namespace QuareTro
         public bool EnableDebugLogging { get; set; } = true;
         public bool ResumeFromLastPosition { get; set; }
         public string CustomVideosFolder { get; set; } = "Resources";
-        /// <summary>
-        /// Not serialized, so these values live only in memory. After a restart, resuming starts
-        /// again with no remembered video and a position of 0.
-        /// </summary>
-        [JsonIgnore] public double LastVideoPosition { get; set; } = 0;
-        [JsonIgnore] public string CurrentVideoPlaying { get; set; } = "";
+        public double LastVideoPosition { get; set; } = 0;
+        public string CurrentVideoPlaying { get; set; } = "";
         public bool MuteMainMenuMusic { get; set; } = false;
     }
 

@@ -228,5 +228,21 @@ namespace QuareTro.Tests
             Assert.Equal(1f, game.Music.volume);
             Assert.Contains("\"LoopVideos\": true", File.ReadAllText(game.ConfigPath));
         }
+
+        [Fact]
+        public void PositionSavedOnQuitIsResumedAfterARestart()
+        {
+            using var game = new TestGame("{\"ResumeFromLastPosition\":true}");
+            game.OpenMainMenu();
+            var played = game.Playing;
+            game.Frames(1f, 4);
+            game.GameManager.OnApplicationQuit();
+            game.MainMenu.OnOpen();
+            Assert.Equal(played, game.Playing);
+            Assert.Equal(4, game.Player.time);
+            game.Frames(0.1f);
+            Assert.True(game.Player.isPrepared);
+            Assert.Equal(4, game.Player.time);
+        }
     }
 }
