@@ -75,7 +75,7 @@ namespace QuareTro.Tests
         [InlineData(false)]
         public void ClipEndLoopsTheSameFileOrPlaysTheNext(bool loop)
         {
-            using var game = new TestGame($"{{\"RandomVideoSelection\":false,\"LoopVideos\":{(loop ? "true" : "false")}}}");
+            using var game = new TestGame(JsonConvert.SerializeObject(new { RandomVideoSelection = false, LoopVideos = loop }));
             game.OpenMainMenu();
             var first = game.Playing;
             game.Frames(4f, 3);
@@ -113,7 +113,7 @@ namespace QuareTro.Tests
         [InlineData(false)]
         public void ReopenedMenuResumesThePausedFileOnlyWithResumeFromLastPosition(bool resume)
         {
-            using var game = new TestGame($"{{\"RandomVideoSelection\":false,\"ResumeFromLastPosition\":{(resume ? "true" : "false")}}}");
+            using var game = new TestGame(JsonConvert.SerializeObject(new { RandomVideoSelection = false, ResumeFromLastPosition = resume }));
             game.OpenMainMenu();
             var first = game.Playing;
             game.Frames(1f, 3);
