@@ -381,7 +381,7 @@ namespace QuareTro
                 _isPreparing = false;
                 if (!_isGameLoading && _isMainMenuUiActive)
                 {
-                    PlayNextVideo();
+                    PlayNextVideo(true);
                 }
             }
         }
@@ -417,7 +417,7 @@ namespace QuareTro
             LogError($"Video error: {message} (File: {Config.CurrentVideoPlaying})");
             if (!_isGameLoading && _isMainMenuUiActive)
             {
-                PlayNextVideo();
+                PlayNextVideo(true);
             }
         }
 
@@ -437,7 +437,7 @@ namespace QuareTro
             {
                 if (Config.RandomVideoSelection)
                 {
-                    PlayNextVideo();
+                    PlayNextVideo(true);
                 }
                 else
                 {
@@ -447,7 +447,7 @@ namespace QuareTro
             }
             else if (_isMainMenuUiActive)
             {
-                PlayNextVideo();
+                PlayNextVideo(true);
             }
             else
             {
@@ -551,9 +551,10 @@ namespace QuareTro
         };
 
         /// <summary>
-        /// Ignored IDs are checked first. XUiC_MainMenu.ID is also in the related set, but it is
-        /// counted once by MainMenuOpenPatch. If the generic open patch also counted it, one menu
-        /// open would add two and one close would remove one.
+        /// Ignored IDs are checked first. XUiC_MainMenu.ID is also in the related set, but its open
+        /// is counted once by MainMenuOpenPatch, and its close by the generic close patch. If the
+        /// generic open patch also counted it, one menu open would add two and one close would
+        /// remove one.
         /// </summary>
         private static readonly HashSet<string> IgnoredWindowIDs = new HashSet<string>
         {
@@ -644,7 +645,7 @@ namespace QuareTro
         {
             if (VideoBackgroundManager.Instance != null && !VideoBackgroundManager.Instance._isGameLoading)
             {
-                if (__instance.WindowGroup != null && VideoBackgroundManager.IsMainMenuRelatedWindow(__instance.WindowGroup.ID))
+                if (__instance.WindowGroup != null && (VideoBackgroundManager.IsMainMenuRelatedWindow(__instance.WindowGroup.ID) || __instance.WindowGroup.ID == XUiC_MainMenu.ID))
                 {
                     // Captured before decrementing, because afterwards a count of 0 cannot tell a
                     // real last close from a close that was already clamped at 0. The count must

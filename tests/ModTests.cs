@@ -85,10 +85,13 @@ namespace QuareTro.Tests
             Assert.True(game.Player.time < 1);
         }
 
-        [Fact]
-        public void FileRemovedAfterTheScanErrorsAndTheNextIsTried()
+        // The second case resumes a saved file and position, which must not be retried.
+        [Theory]
+        [InlineData("{\"RandomVideoSelection\":false}")]
+        [InlineData("{\"RandomVideoSelection\":false,\"ResumeFromLastPosition\":true,\"CurrentVideoPlaying\":\"b.webm\",\"LastVideoPosition\":4}")]
+        public void FileRemovedAfterTheScanErrorsAndTheNextIsTried(string config)
         {
-            using var game = new TestGame();
+            using var game = new TestGame(config);
             game.MainMenu.OnOpen();
             var removed = game.Playing;
             File.Delete(game.Player.url);
@@ -97,10 +100,12 @@ namespace QuareTro.Tests
             Assert.True(game.Player.isPlaying);
         }
 
-        [Fact]
-        public void PreparationPendingPastFiveSecondsMovesOn()
+        [Theory]
+        [InlineData("{\"RandomVideoSelection\":false}")]
+        [InlineData("{\"RandomVideoSelection\":false,\"ResumeFromLastPosition\":true,\"CurrentVideoPlaying\":\"b.webm\",\"LastVideoPosition\":4}")]
+        public void PreparationPendingPastFiveSecondsMovesOn(string config)
         {
-            using var game = new TestGame();
+            using var game = new TestGame(config);
             game.MainMenu.OnOpen();
             var stalled = game.Playing;
             game.Frames(6f);
@@ -113,7 +118,7 @@ namespace QuareTro.Tests
         [InlineData(false)]
         public void ReopenedMenuResumesThePausedFileOnlyWithResumeFromLastPosition(bool resume)
         {
-            using var game = new TestGame(JsonConvert.SerializeObject(new { RandomVideoSelection = false, ResumeFromLastPosition = resume }));
+            using var game = new TestGame(JsonConvert.SerializeObject(new { RandomVideoSelection = false, LoopVideos = false, ResumeFromLastPosition = resume }));
             game.OpenMainMenu();
             var first = game.Playing;
             game.Frames(1f, 3);
@@ -124,6 +129,12 @@ namespace QuareTro.Tests
             Assert.Equal(resume ? 3 : 0, game.Player.time);
             game.Frames(0.1f);
             Assert.True(game.Player.isPlaying);
+            // At the clip's end the next file plays from its start, not the old offset.
+            var resumed = game.Playing;
+            game.Frames(4f, 3);
+            game.Frames(0.1f);
+            Assert.NotEqual(resumed, game.Playing);
+            Assert.True(game.Player.isPlaying && game.Player.time < 1);
         }
 
         // 4. Menu windows
@@ -137,6 +148,10 @@ namespace QuareTro.Tests
             options.OnClose();
             Assert.True(game.Player.isPlaying);
             game.Window("rwgeditor").OnClose();
+            Assert.True(game.Player.isPaused);
+            // The main menu's own close is counted, as its open is.
+            game.OpenMainMenu();
+            game.MainMenu.OnClose();
             Assert.True(game.Player.isPaused);
         }
 
