@@ -8,6 +8,9 @@ namespace QuareTro.Tests
 {
     public class ModTests
     {
+        // A config that resumes a saved file and position, which a failing file must not retry.
+        private const string ResumingSavedFile = "{\"RandomVideoSelection\":false,\"ResumeFromLastPosition\":true,\"CurrentVideoPlaying\":\"b.webm\",\"LastVideoPosition\":4}";
+
         // 1. Mod load
         [Fact]
         public void MainMenuOpenCreatesManagerAndShowsItsTextureInTheBackground()
@@ -85,10 +88,9 @@ namespace QuareTro.Tests
             Assert.True(game.Player.time < 1);
         }
 
-        // The second case resumes a saved file and position, which must not be retried.
         [Theory]
         [InlineData("{\"RandomVideoSelection\":false}")]
-        [InlineData("{\"RandomVideoSelection\":false,\"ResumeFromLastPosition\":true,\"CurrentVideoPlaying\":\"b.webm\",\"LastVideoPosition\":4}")]
+        [InlineData(ResumingSavedFile)]
         public void FileRemovedAfterTheScanErrorsAndTheNextIsTried(string config)
         {
             using var game = new TestGame(config);
@@ -102,7 +104,7 @@ namespace QuareTro.Tests
 
         [Theory]
         [InlineData("{\"RandomVideoSelection\":false}")]
-        [InlineData("{\"RandomVideoSelection\":false,\"ResumeFromLastPosition\":true,\"CurrentVideoPlaying\":\"b.webm\",\"LastVideoPosition\":4}")]
+        [InlineData(ResumingSavedFile)]
         public void PreparationPendingPastFiveSecondsMovesOn(string config)
         {
             using var game = new TestGame(config);
