@@ -597,14 +597,14 @@ namespace QuareTro
                         {
                             texture.Texture = VideoBackgroundManager.Instance.RenderTexture;
                             if (VideoBackgroundManager.Instance.Config.EnableDebugLogging)
-                                Debug.Log($"[QuareTro] Assigned render texture to background");
+                                Debug.Log("[QuareTro] Assigned render texture to background");
                             break;
                         }
                     }
                 }
                 else
                 {
-                    Debug.LogError($"[QuareTro] Could not find 'menuBackground' window or Controller is null!");
+                    Debug.LogError("[QuareTro] Could not find 'menuBackground' window or Controller is null!");
                 }
 
                 if (VideoBackgroundManager.Instance.Config.MuteMainMenuMusic)
@@ -658,7 +658,7 @@ namespace QuareTro
                     {
                         VideoBackgroundManager.Instance.StopVanillaMusic(false);
                         if (VideoBackgroundManager.Instance.Config.EnableDebugLogging)
-                            Debug.Log($"[QuareTro] Restored main menu music on main menu UI close.");
+                            Debug.Log("[QuareTro] Restored main menu music on main menu UI close.");
                     }
                 }
             }
@@ -685,7 +685,7 @@ namespace QuareTro
                     // pauses any video that is still playing, so nothing resumes during the load.
                     VideoBackgroundManager.Instance.UpdateMainMenuUiActiveState();
                     if (VideoBackgroundManager.Instance.Config.EnableDebugLogging)
-                        Debug.Log($"[QuareTro] Game loading started, video stopped.");
+                        Debug.Log("[QuareTro] Game loading started, video stopped.");
                 }
             }
             catch (Exception ex)
@@ -704,7 +704,7 @@ namespace QuareTro
                     // menu window opens again and goes through the open patches.
                     VideoBackgroundManager.Instance._isGameLoading = false;
                     if (VideoBackgroundManager.Instance.Config.EnableDebugLogging)
-                        Debug.Log($"[QuareTro] Game loading finished.");
+                        Debug.Log("[QuareTro] Game loading finished.");
                 }
             }
             catch (Exception ex)
@@ -725,7 +725,7 @@ namespace QuareTro
                 {
                     VideoBackgroundManager.Instance._isGameLoading = false;
                     if (VideoBackgroundManager.Instance.Config.EnableDebugLogging)
-                        Debug.Log($"[QuareTro] Disconnected, ready for main menu.");
+                        Debug.Log("[QuareTro] Disconnected, ready for main menu.");
                 }
             }
             catch (Exception ex)
@@ -742,7 +742,7 @@ namespace QuareTro
         {
             if (VideoBackgroundManager.Instance != null)
             {
-                Debug.Log($"[QuareTro] Cleaning up VideoBackgroundManager on application quit.");
+                Debug.Log("[QuareTro] Cleaning up VideoBackgroundManager on application quit.");
                 UnityEngine.Object.Destroy(VideoBackgroundManager.Instance.gameObject);
             }
         }
