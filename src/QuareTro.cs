@@ -580,8 +580,7 @@ namespace QuareTro
             // AddComponent, so Instance is already set on the next line.
             if (VideoBackgroundManager.Instance == null)
             {
-                var managerObj = new GameObject("VideoBackgroundManager");
-                managerObj.AddComponent<VideoBackgroundManager>();
+                new GameObject("VideoBackgroundManager").AddComponent<VideoBackgroundManager>();
             }
 
             try
