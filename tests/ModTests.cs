@@ -11,7 +11,7 @@ namespace QuareTro.Tests
         // A config that resumes a saved file and position, which a failing file must not retry.
         private const string ResumingSavedFile = "{\"RandomVideoSelection\":false,\"ResumeFromLastPosition\":true,\"CurrentVideoPlaying\":\"b.webm\",\"LastVideoPosition\":4}";
 
-        // 1. Mod load
+        // Mod load
         [Fact]
         public void MainMenuOpenCreatesManagerAndShowsItsTextureInTheBackground()
         {
@@ -22,7 +22,7 @@ namespace QuareTro.Tests
             Assert.True(VideoBackgroundManager.Instance.RenderTexture.IsCreated());
         }
 
-        // 2. Menu video background
+        // Menu video background
         [Fact]
         public void AbsentConfigIsWrittenWithDefaultsAndAVideoPlays()
         {
@@ -72,7 +72,7 @@ namespace QuareTro.Tests
             Assert.True(game.Player.isPlaying);
         }
 
-        // 3. Playback continuity
+        // Playback continuity
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -139,7 +139,7 @@ namespace QuareTro.Tests
             Assert.True(game.Player.isPlaying && game.Player.time < 1);
         }
 
-        // 4. Menu windows
+        // Menu windows
         [Fact]
         public void RelatedWindowsKeepTheCountAndTheVideoPausesAtZero()
         {
@@ -172,7 +172,7 @@ namespace QuareTro.Tests
             Assert.True(game.Player.isPlaying);
         }
 
-        // 5. Menu music
+        // Menu music
         [Fact]
         public void MenuMusicIsMutedWhileTheMenuIsOpenAndRestoredAfterTheLastWindowCloses()
         {
@@ -197,7 +197,7 @@ namespace QuareTro.Tests
             Assert.Equal("menu_music", game.Music.clip.name);
         }
 
-        // 6. World loading
+        // World loading
         [Fact]
         public void CreateWorldStopsTheVideoAndResetsTheCountAndWindowsOpenedWhileLoadingAreNotCounted()
         {
@@ -228,7 +228,7 @@ namespace QuareTro.Tests
             Assert.True(game.Player.isPlaying);
         }
 
-        // 7. Quit
+        // Quit
         [Fact]
         public void QuitDestroysTheManagerReleasesAndRestores()
         {
