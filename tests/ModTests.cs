@@ -89,7 +89,7 @@ namespace QuareTro.Tests
         }
 
         [Theory]
-        [InlineData("{\"RandomVideoSelection\":false}")]
+        [InlineData(TestGame.Sequential)]
         [InlineData(ResumingSavedFile)]
         public void FileRemovedAfterTheScanErrorsAndTheNextIsTried(string config)
         {
@@ -103,7 +103,7 @@ namespace QuareTro.Tests
         }
 
         [Theory]
-        [InlineData("{\"RandomVideoSelection\":false}")]
+        [InlineData(TestGame.Sequential)]
         [InlineData(ResumingSavedFile)]
         public void PreparationPendingPastFiveSecondsMovesOn(string config)
         {

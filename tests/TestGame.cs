@@ -25,7 +25,10 @@ namespace QuareTro.Tests
         public readonly GameManager GameManager = new GameManager();
         public readonly AudioSource Music = new GameObject("MenuMusic").AddComponent<AudioSource>();
 
-        public TestGame(string config = "{\"RandomVideoSelection\":false}", params string[] videos)
+        // The default config: videos play in folder order, so a test knows which file comes next.
+        public const string Sequential = "{\"RandomVideoSelection\":false}";
+
+        public TestGame(string config = Sequential, params string[] videos)
         {
             Application.dataPath = Directory.CreateDirectory(Path.Combine(Dir, "Data")).FullName;
             Directory.CreateDirectory(Videos);
